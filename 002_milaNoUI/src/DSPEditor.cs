@@ -1,0 +1,23 @@
+using milaNo.UI.Tools;
+using milaNo.UI.Tools.Adapters;
+using milaNo.UI.Tools.PriorityIterators;
+using System.Windows;
+
+namespace milaNo.UI
+{
+    /// <summary>
+    /// Editor for DSP settings; holds the plotter it was created for.
+    /// </summary>
+    public class DSPEditor
+    {
+        AudioPlotter ap;
+
+        /// <summary>
+        /// Null is not rejected here; the reference is stored as given.
+        /// </summary>
+        public DSPEditor(AudioPlotter _ap)
+        {
+            this.ap = _ap;
+        }
+    }
+}

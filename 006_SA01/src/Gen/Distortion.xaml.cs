@@ -1,0 +1,24 @@
+using System.IO.Ports;
+using System.Timers;
+
+using System.Windows;
+using System.Windows.Controls;
+
+using milaNo.FFT;
+using milaNo.SoundIO.Input;
+using milaNo.UI.Tools;
+using milaNo.SoundIO.Generators;
+
+namespace SA01.Gen
+{
+    public partial class Distortion : UserControl
+    {
+        /// <summary>
+        /// Only loads the XAML layout; the toggles and quantity field have no code-behind here.
+        /// </summary>
+        public Distortion()
+        {
+            InitializeComponent();
+        }
+    }
+}
