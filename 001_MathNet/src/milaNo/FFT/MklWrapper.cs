@@ -117,6 +117,9 @@ namespace milaNo.FFT
         [DllImport("mkl_rt.dll", EntryPoint = "DftiCommitDescriptor", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
         internal static extern int DftiCommitDescriptor(IntPtr handle_descriptor);// (in)
 
+        [DllImport("mkl_rt.dll", EntryPoint = "DftiSetValue", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+        internal static extern int DftiSetValue(IntPtr handle_descriptor, int config_param, int config_value);
+
         [DllImport("mkl_rt.dll", EntryPoint = "DftiComputeBackward", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
         internal static extern int DftiComputeBackward(IntPtr handle_descriptor, [In]Complex[] x_in, [Out]Complex[] x_out);
 
@@ -157,7 +160,8 @@ namespace milaNo.FFT
         {
             IntPtr des_handle = IntPtr.Zero;
 
-            float[] outMatrix = new float[(in_matrix.Length)];
+            // N/2+1 complex values come back, so N+2 floats.
+            float[] outMatrix = new float[in_matrix.Length + 2];
 
             MKL_Set_Interface_Layer(0);
             MKL_Set_Threading_Layer(1);
@@ -244,7 +248,7 @@ namespace milaNo.FFT
             /// <summary>
             /// Returns a one-sided spectrum of FFTLength/2 bins, covering bins 0 to N/2-1. A length
             /// change rebuilds the descriptor. AVG_Depth 0 disables and clears averaging. Result
-            /// types other than REAL_AMPLITUDE and Complex return null.
+            /// types other than Power and Complex return null.
             /// </summary>
             public override FFTResult ForwardR2C_AVG(double[] Data, WindowType windowType, int AVG_Depth, ResultType resultType)
             {
@@ -272,7 +276,7 @@ namespace milaNo.FFT
 
 
                 float[] inputData = WindowFloat(Data, windowType);
-                float[] resultCOMP = new float[inputData.Length];
+                float[] resultCOMP = new float[inputData.Length + 2];
                 MKL_FFT_Error(DftiComputeForward(des_handle, inputData, resultCOMP), "DftiComputeForward() ");
 
                 double[] resultReal = null;
@@ -281,7 +285,7 @@ namespace milaNo.FFT
 
 
 
-                if (resultType == ResultType.REAL_AMPLITUDE)
+                if (resultType == ResultType.Power)
                 {
                     resultReal = new double[FFTLength / 2];
                 }
@@ -324,7 +328,7 @@ namespace milaNo.FFT
                         }
                         valre = AverageData_RE[i] / AVGCycles;
                         valim = AverageData_IM[i] / AVGCycles;
-                        if (resultType == ResultType.REAL_AMPLITUDE)
+                        if (resultType == ResultType.Power)
                         {
                             resultReal[i] = (valre * valre + valim * valim) * ErrS;
                         }
@@ -342,7 +346,7 @@ namespace milaNo.FFT
                     {
                         double valre = resultCOMP[i * 2];
                         double valim = resultCOMP[i * 2 + 1];
-                        if (resultType == ResultType.REAL_AMPLITUDE)
+                        if (resultType == ResultType.Power)
                         {
                             resultReal[i] = (valre * valre + valim * valim) * ErrS;
                         }
@@ -367,7 +371,7 @@ namespace milaNo.FFT
                 {
                     resultCOMP_IM[0] = resultCOMP_IM[0] / 2;
                 }
-                if (resultType == ResultType.REAL_AMPLITUDE)
+                if (resultType == ResultType.Power)
                 {
                     return new FFTResult(resultReal, Compensation);
                 }
@@ -403,7 +407,7 @@ namespace milaNo.FFT
 
                 float[] inputData = WindowFloat(Data, windowType);
 
-                float[] resultCOMP = new float[inputData.Length];
+                float[] resultCOMP = new float[inputData.Length + 2];
                 MKL_FFT_Error(DftiComputeForward(des_handle, inputData, resultCOMP), "DftiComputeForward() ");
 
                 double[] result = new double[FFTLength / 2];

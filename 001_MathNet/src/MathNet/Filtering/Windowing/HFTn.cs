@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace MathNet.Filtering.Windowing
 {
     /// <summary>
-    /// Flat-top window family: w[n] = 1 + sum of coeffs[j]*cos(j*2*pi*n/(width-1)), with the
-    /// coefficient set chosen by HFTnType.
+    /// Flat-top window family: w[n] = 1 + sum of coeffs[k-1]*cos(k*2*pi*n/(width-1)) for k from 1,
+    /// with the coefficient set chosen by HFTnType.
     /// </summary>
     public class HFTn : Window
     {
@@ -24,9 +24,9 @@ namespace MathNet.Filtering.Windowing
 
         private double[] coeffs;
         /// <summary>
-        /// Each array holds the cosine terms after the constant 1. Index 0 multiplies cos(0), so
-        /// its value is added as a constant too; for N70 the sample at n=0 is 1 - 1.90796 + 1.07349
-        /// - 0.18199 = -0.01646.
+        /// Each array holds the cosine terms after the constant 1: index 0 multiplies the first
+        /// harmonic, cos(2*pi*n/(width-1)). For N70 the sample at n=0 is 1 - 1.90796 + 1.07349
+        /// - 0.18199 = -0.01646 and the centre is 1 + 1.90796 + 1.07349 + 0.18199 = 4.16344.
         /// </summary>
         private Dictionary<HFTnType, double[]> coeffsList = new Dictionary<HFTnType, double[]>()
         {
@@ -70,7 +70,7 @@ namespace MathNet.Filtering.Windowing
                 double d = 1.0;
                 for (int j = 0; j < coeffs.Length; j++)
                 {
-                    d += coeffs[j] * Math.Cos(j * scale * n);
+                    d += coeffs[j] * Math.Cos((j + 1) * scale * n);
                 }
                 data[i] = d;
             }
