@@ -311,9 +311,8 @@ namespace milaNo.UI
             }
 
             /// <summary>
-            /// Marker is a class, so the first dictionary's Marker objects are kept and changed in
-            /// place, which also alters the source spans. Keys that appear in only some spans carry
-            /// fewer bins.
+            /// The result holds a copy of each key's first Marker, so the sums never change the
+            /// source spans. Keys that appear in only some spans carry fewer bins.
             /// </summary>
             public static Dictionary<string, Marker> SumMarkers(IEnumerable<Dictionary<string, Marker>> markers)
             {
@@ -324,7 +323,7 @@ namespace milaNo.UI
                 {
                     foreach (var k in item.Keys)
                     {
-                        if (!ret.ContainsKey(k)) ret.Add(k, item[k]);
+                        if (!ret.ContainsKey(k)) ret.Add(k, new Marker(item[k].Category, item[k].Name, item[k].Data, item[k].Bandwidth));
                         else
                         {
                             var d1 = ret[k];
@@ -451,10 +450,21 @@ namespace milaNo.UI
             }
 
 
+            /// <summary>
+            /// Marks the noise floor, then returns at most count of the columns marked Spurs,
+            /// strongest first, as markers "S1", "S2", ...
+            /// </summary>
             public static Dictionary<string, Marker> FindSpurs(ViewSpan span, int count)
             {
                 CalcNoiseFloor(ref span);
-                return null;
+                var spurs = new Dictionary<string, Marker>();
+                var strongest = span.Span.Where(a => a.Category == Marker.MarkerCategory.Spurs).OrderByDescending(a => a.MaxPower).Take(count);
+                foreach (var sample in strongest)
+                {
+                    string name = "S" + (spurs.Count + 1);
+                    spurs.Add(name, new Marker(Marker.MarkerCategory.Spurs, name, sample, sample.BinWidth));
+                }
+                return spurs;
             }
         }
 
@@ -709,9 +719,8 @@ namespace milaNo.UI
                         var re1 = data[i];
                         sum_pow += re1;
                         bins++;
-                        // min and max start at 0 unless the window starts at bin 0, so MinPower
-                        // stays 0 for windows that hold only positive power.
-                        if (i == 0) { min = re1; max = re1; }
+                        // min and max start from the window's first bin.
+                        if (i == start) { min = re1; max = re1; }
                         if (min > re1) min = re1;
                         if (max < re1) max = re1;
                     }
@@ -723,7 +732,7 @@ namespace milaNo.UI
                         angle_re += re; angle_im += im;
                         sum_pow += re1;
                         bins++;
-                        if (i == 0) {  min = re1; max = re1; }
+                        if (i == start) {  min = re1; max = re1; }
                         if (min > re1) min = re1;
                         if (max < re1)
                         {
