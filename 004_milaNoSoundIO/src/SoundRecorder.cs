@@ -18,6 +18,8 @@ namespace milaNo.SoundIO
     [System.Xml.Serialization.XmlInclude(typeof(SoundRecorderASIO))]
     [System.Xml.Serialization.XmlInclude(typeof(SoundRecorderDUMMY))]
     [System.Xml.Serialization.XmlInclude(typeof(SoundRecorderWASAPIGlobal))]
+    [System.Xml.Serialization.XmlInclude(typeof(SoundRecorderMME))]
+    [System.Xml.Serialization.XmlInclude(typeof(SoundRecorderWASAPIShared))]
     public class SoundRecorder : SignalGen
     {
         private ListItemList _Device = new ListItemList();
@@ -445,12 +447,13 @@ namespace milaNo.SoundIO
             if (bitDepth == 16)
             {
                 WaveBuffer waveInBuffer = new WaveBuffer(e.Buffer);
-                for (int i = 0; i < zizz; i += channels)
+                // zizz counts frames; frame i starts at sample i * channels.
+                for (int i = 0; i < zizz; i++)
                 {
                     for (int ch = 0; ch < channels; ch++)
                     {
                         if (ch > 0) continue;
-                        var value = waveInBuffer.ShortBuffer[i + ch] / shortVal;
+                        var value = waveInBuffer.ShortBuffer[i * channels + ch] / shortVal;
                         buffer.Enqueue(value);
                     }
                 }
@@ -459,29 +462,32 @@ namespace milaNo.SoundIO
             {
                 WaveBuffer floatInBuffer = new WaveBuffer(e.Buffer);
                 float value = 0;
-                for (int i = 0; i < zizz; i += channels)
+                for (int i = 0; i < zizz; i++)
                 {
                     for (int ch = 0; ch < channels; ch++)
                     {
                         if (ch > 0) continue;
-                        value = floatInBuffer.FloatBuffer[i + ch];
+                        value = floatInBuffer.FloatBuffer[i * channels + ch];
                         buffer.Enqueue(value);
                     }
                 }
             }
             else
             {
-                int intLen = blockSize / 2;
+                // Bytes per sample: 3 for 24-bit, 4 for 32-bit integer data.
+                int intLen = blockSize / channels;
                 int intVal = 0;
-                for (int i = 0; i < zizz; i += intLen)
+                for (int i = 0; i < zizz; i++)
                 {
                     for (int ch = 0; ch < channels; ch++)
                     {
                         if (ch > 0) continue;
 
-                        // Reads 24-bit little-endian bytes into the top three bytes of an int, so
-                        // dividing by 2^31 maps full scale to about plus or minus 1.
-                        intVal = (e.Buffer[(i + ch) * intLen + 2] << 24) | (e.Buffer[(i + ch) * intLen + 1] << 16) | (e.Buffer[(i + ch) * intLen] << 8);
+                        // Reads the sample's three high little-endian bytes into the top three
+                        // bytes of an int, so dividing by 2^31 maps full scale to about plus or
+                        // minus 1.
+                        int top = (i * channels + ch) * intLen + intLen - 1;
+                        intVal = (e.Buffer[top] << 24) | (e.Buffer[top - 1] << 16) | (e.Buffer[top - 2] << 8);
                         buffer.Enqueue(intVal / 2.147483648E9);
                     }
                 }
