@@ -1,6 +1,4 @@
 using milaNo.UI.Tools;
-using milaNo.UI.Tools.Adapters;
-using milaNo.UI.Tools.PriorityIterators;
 using System.Windows;
 
 namespace milaNo.UI
@@ -10,12 +8,12 @@ namespace milaNo.UI
     /// </summary>
     public class DSPEditor
     {
-        AudioPlotter ap;
+        AudioPlotter.AudioPlotter ap;
 
         /// <summary>
         /// Null is not rejected here; the reference is stored as given.
         /// </summary>
-        public DSPEditor(AudioPlotter _ap)
+        public DSPEditor(AudioPlotter.AudioPlotter _ap)
         {
             this.ap = _ap;
         }

@@ -10,6 +10,7 @@ using System.Xml.Serialization;
 
 using milaNo.UI.Tools;
 using milaNo.UI.AudioPlotter;
+using static milaNo.UI.AudioPlotter.AudioPlotter;
 using milaNo.FFT;
 using MaterialDesignThemes.Wpf;
 

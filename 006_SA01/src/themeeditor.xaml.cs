@@ -1,4 +1,5 @@
 using milaNo.UI.AudioPlotter;
+using static milaNo.UI.AudioPlotter.AudioPlotter;
 using milaNo.UI.Tools;
 using System;
 using System.Collections.Generic;

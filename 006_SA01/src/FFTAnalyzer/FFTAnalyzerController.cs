@@ -13,7 +13,8 @@ using static SA01.FFTAnalyzer.FFTAnalyzerController;
 using Imaging = System.Windows.Media.Imaging;
 using BindingFlags = System.Reflection.BindingFlags;
 using milaNo.FFT;
-using milaNo.FFT.MKLWrapper;
+using static milaNo.FFT.MKLWrapper;
+using milaNo.UI.AudioPlotter;
 namespace SA01.FFTAnalyzer
 {
     public class FFTAnalyzerController : IDisposable
@@ -224,7 +225,7 @@ namespace SA01.FFTAnalyzer
                 {
 
                     audioBuffer = Settings.Recorder.SyncBuffer(Settings.FFTResolution.SafeIntValue,
-                    Overlap, Settings.AVG_SyncTime.IntValue == 0 ? milaNo.SoundIO.SoundRecorder.FilterType.Average : milaNo.SoundIO.SoundRecorder.FilterType.TimeDomain, Sync,
+                    Overlap, Settings.AVG_SyncTime.IntValue == 0 ? milaNo.SoundIO.SoundRecorder.FilterType.None : milaNo.SoundIO.SoundRecorder.FilterType.FastMean, Sync,
                     Settings.AVG_SyncTriggerSource.SafeValue, Settings.AVG_SyncTriggerResolution.SafeIntValue, tok);
                 }
                 else
@@ -275,7 +276,7 @@ namespace SA01.FFTAnalyzer
                 audioBuffer.CopyTailTo(tempBuffer);
                 CanReadBuffer.Set();
 
-                var result = ft.ForwardR2C_AVG(tempBuffer, Settings.WindowType.SafeValue, Settings.AVG_SyncFFT.SafeIntValue, FFT.ResultType.ComplexResult);
+                var result = ft.ForwardR2C_AVG(tempBuffer, Settings.WindowType.SafeValue, Settings.AVG_SyncFFT.SafeIntValue, FFT.ResultType.Complex);
 
                 CanFFT_Out.Wait();
 
@@ -288,13 +289,13 @@ namespace SA01.FFTAnalyzer
                 ENBW = result.Compensation.Noise;
 
                 ap.Layers[0].HasChanges = true;
-                if(result.ResultType == FFT.ResultType.PowerSpectrum)
+                if(result.ResultType == FFT.ResultType.Power)
                 {
                     ap.Layers[0].GraphType = AudioPlotter.GraphTypes.Line;
                     ap.Layers[0].Magnitude = result.Power;
                     ap.Layers[0].Phase = null;
                 }
-                else if(result.ResultType == FFT.ResultType.ComplexResult)
+                else if(result.ResultType == FFT.ResultType.Complex)
                 {
                     ap.Layers[0].GraphType = AudioPlotter.GraphTypes.Bars;
                     ap.Layers[0].Magnitude = result.RE;

@@ -25,8 +25,8 @@ namespace SA01.FFTAnalyzer
         public EnumList<AverageDepth> AVG_ViewFFT { get; set; } = new EnumList<AverageDepth>(AverageDepth.D000, true);
         public EnumList<AverageDepth> AVG_Bins { get; set; } = new EnumList<AverageDepth>(AverageDepth.D000, true);
         public EnumList<TriggerResolution> AVG_SyncTriggerResolution { get; set; } = new EnumList<TriggerResolution>(TriggerResolution.N064, true);
-        public EnumList<SoundRecorder.TriggerSource> AVG_SyncTriggerSource { get; set; } = new EnumList<SoundRecorder.TriggerSource>(SoundRecorder.TriggerSource.Input, true);        
-        public EnumList<MathFunctions> MathFunction { get; set; } = new EnumList<MathFunctions>(MathFunctions.P, true);        
+        public EnumList<SoundRecorder.TriggerSource> AVG_SyncTriggerSource { get; set; } = new EnumList<SoundRecorder.TriggerSource>(SoundRecorder.TriggerSource.LastMatch, true);        
+        public EnumList<MathFunctions> MathFunction { get; set; } = new EnumList<MathFunctions>(MathFunctions.Left, true);        
 
         public double FPS = 60;
         public volatile int ThreadCount = 1;
@@ -54,8 +54,8 @@ namespace SA01.FFTAnalyzer
         }
 
 
-        public EnumList<FFT.FFTResolution> FFTResolution { get; set; } = new EnumList<FFT.FFTResolution>( FFT.FFTResolution.N65536,false,FlowDirection.BottomToTop, 5);
-        public EnumList<FFT.WindowType> WindowType { get; set; }  = new EnumList<FFT.WindowType>(FFT.WindowType.Blackman_Harris_68, true, FlowDirection.TopToBottom, 10);
+        public EnumList<FFT.FFTResolution> FFTResolution { get; set; } = new EnumList<FFT.FFTResolution>( FFT.FFTResolution.K064,false,FlowDirection.BottomToTop, 5);
+        public EnumList<FFT.WindowType> WindowType { get; set; }  = new EnumList<FFT.WindowType>(FFT.WindowType.Blackman_Harris, true, FlowDirection.TopToBottom, 10);
 
         public bool HasWWW { get; set; } = true;       
         [XmlIgnore()]

@@ -5,9 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 
 using milaNo.FFT;
-using milaNo.SoundIO.Input;
 using milaNo.UI.Tools;
-using milaNo.SoundIO.Generators;
 
 namespace SA01.Gen
 {
