@@ -457,6 +457,8 @@ namespace SA01.FFTAnalyzer
             if (ProcessingState != FFTThreadState.Ready)
                 return false;
             ProcessingState = FFTThreadState.Starting;
+            // No FFT thread runs here, so a resolution picked before the first start is confirmed.
+            Settings.FFTResolution.ConfirmChange();
             cancellationTokenSource = new CancellationTokenSource();
             if (Settings.Recorder != null)
                 Settings.Recorder.CANCEL = false;
