@@ -133,10 +133,6 @@ namespace milaNo.UI.AudioPlotter
             public AxisScale[] X;
             public AxisScale[] Y;
 
-            public AxisStorage()
-            {
-            }
-
             public AxisStorage(double width, double height, double fMin, double fMax, double dbMin, double dbMax)
             {
                 X = new[] { new AxisScale { Min = fMin, Max = fMax, Pixels = width, Logarithmic = true } };
