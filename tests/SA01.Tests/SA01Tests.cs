@@ -1,8 +1,13 @@
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Resources;
+using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Xml.Linq;
 using milaNo.FFT;
 using milaNo.SoundIO;
 using SA01.FFTAnalyzer;
@@ -13,6 +18,20 @@ namespace SA01.Tests
 {
     public class SA01Tests
     {
+        static string ThisFile([CallerFilePath] string path = "") => path;
+
+        [Fact]
+        public void StartupUriNamesAPageCompiledIntoSA01()
+        {
+            string appXaml = Path.Combine(Path.GetDirectoryName(ThisFile()), "../../006_SA01/src/App.xaml");
+            string page = XDocument.Load(appXaml).Root.Attribute("StartupUri").Value;
+            using (var reader = new ResourceReader(typeof(WebServer).Assembly.GetManifestResourceStream("SA01.g.resources")))
+            {
+                var entries = reader.Cast<DictionaryEntry>().Select(a => (string)a.Key);
+                Assert.Contains(Path.ChangeExtension(page, ".baml").ToLowerInvariant(), entries);
+            }
+        }
+
         [Fact]
         public void AnalyzerModelForwardsSettingChanges()
         {
