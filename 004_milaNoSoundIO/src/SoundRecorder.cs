@@ -138,8 +138,8 @@ namespace milaNo.SoundIO
                 {
                     slidingBuffer.Enqueue(v);
                 }
-                // Ensures at least 2048 samples are kept, whatever length is.
-                while (slidingBuffer.Count < 2048)
+                // Ensures at least 2048 samples are kept, whatever length is, unless ABORT fires.
+                while (slidingBuffer.Count < 2048 && !ABORT.IsCancellationRequested)
                 {
                     foreach (var v in Buffer(slideLength, ABORT))
                     {

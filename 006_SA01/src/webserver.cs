@@ -22,13 +22,17 @@ namespace SA01
 
     public class WebServer
     {
-        private WebSocketSharp.Server.WebSocketServer srvs;
+        private static WebSocketSharp.Server.WebSocketServer srvs;
+        /// <summary>
+        /// The WebServer made last: the one listening server's sessions hand their messages to it.
+        /// </summary>
+        private static WebServer newest;
         private ConcurrentQueue<string> sendQueue = new ConcurrentQueue<string>();
         private ConcurrentQueue<string> receiveQueue = new ConcurrentQueue<string>();
 
         /// <summary>
         /// Reassigned by every new session, so it always sends to the most recent client only. It
-        /// is null until someone connects.
+        /// is null until someone connects; a new WebServer takes over the one already connected.
         /// </summary>
         public Func<string, bool> SendData;
 
@@ -65,19 +69,21 @@ namespace SA01
         public void Send(string msg) => SendData?.Invoke(msg);
         public WebServer()
         {
+            SendData = newest?.SendData;
+            newest = this;
             try
             {
                 if (srvs != null)
                 {
                     return;
                 }
-                // Listens on port 80 at path /FFT. If binding or starting throws, the exception is
-                // discarded and no server runs.
+                // Listens on port 80 at path /FFT, once for all instances. If binding or starting
+                // throws, the exception is discarded and no server runs.
                 srvs = new WebSocketSharp.Server.WebSocketServer(80);
                 srvs.AddWebSocketService<WSIO>("/FFT", () =>
                 {
-                    WSIO io = new WSIO() { ReceiveData = ReceiveData };
-                    SendData = io.SendData;
+                    WSIO io = new WSIO() { ReceiveData = Data => newest.ReceiveData(Data) };
+                    newest.SendData = io.SendData;
                     return io;
                 });
                 srvs.Start();

@@ -60,6 +60,34 @@ namespace SA01.Tests
             return done();
         }
 
+        /// <summary>
+        /// The client's message reaches server, and server's Send reaches the client.
+        /// </summary>
+        static void AssertJoined(WebServer server, WebSocket client, ConcurrentQueue<string> received)
+        {
+            client.Send("{\"Category\":\"Resize\"}");
+            Assert.True(Wait(() => server.Peek<WebMessage>() != null));
+            int count = received.Count;
+            server.Send(new { Category = "ChartAxis" });
+            Assert.True(Wait(() => received.Count > count));
+            Assert.Contains("ChartAxis", received.Last());
+        }
+
+        [Fact]
+        public void EveryNewWebServerTakesOverTheListeningServerAndItsClient()
+        {
+            new WebServer();
+            var restarted = new WebServer();
+            var received = new ConcurrentQueue<string>();
+            using (var client = new WebSocket("ws://127.0.0.1:80/FFT"))
+            {
+                client.OnMessage += (s, e) => received.Enqueue(e.Data);
+                client.Connect();
+                AssertJoined(restarted, client, received);
+                AssertJoined(new WebServer(), client, received);
+            }
+        }
+
         [Fact]
         public void WebServerQueuesClientMessagesAndSendsToTheClient()
         {

@@ -109,6 +109,16 @@ namespace SA01.Tests
         }
 
         [Fact]
+        public void SlidingBufferReturnsOnceAborted()
+        {
+            // FFT length 1K, slide 800: 1500 samples arrive, then Stop cancels while it waits for more.
+            var recorder = Fed(n => 0.5, 1500);
+            var abort = new CancellationTokenSource(500);
+            var reader = System.Threading.Tasks.Task.Run(() => recorder.SlidingBuffer(1024, 800, abort.Token));
+            Assert.True(reader.Wait(5000));
+        }
+
+        [Fact]
         public void SyncBufferAlignsFramesOnTheTrigger()
         {
             var recorder = Fed(n => Math.Sin(2 * Math.PI * n / 100), 30000);
