@@ -114,8 +114,9 @@ namespace SA01.Tests
             // FFT length 1K, slide 800: 1500 samples arrive, then Stop cancels while it waits for more.
             var recorder = Fed(n => 0.5, 1500);
             var abort = new CancellationTokenSource(500);
-            var reader = System.Threading.Tasks.Task.Run(() => recorder.SlidingBuffer(1024, 800, abort.Token));
-            Assert.True(reader.Wait(5000));
+            var reader = new Thread(() => recorder.SlidingBuffer(1024, 800, abort.Token)) { IsBackground = true };
+            reader.Start();
+            Assert.True(reader.Join(5000));
         }
 
         [Fact]
