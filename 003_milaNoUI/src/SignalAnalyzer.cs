@@ -343,6 +343,15 @@ namespace milaNo.UI
                 return ret;
             }
 
+            /// <summary>
+            /// One line per harmonic, then per marker: its name, frequency in Hz and level in dB
+            /// (MaxDB), tab-separated. Empty when the span has neither.
+            /// </summary>
+            public string Readings()
+            {
+                return string.Join("\r\n", Harmonics.Values.Concat(Markers.Values).Select(m => $"{m.Name}\t{m.Data.Frequency:0.0} Hz\t{m.Data.MaxDB:0.0} dB"));
+            }
+
             public static ViewSpan Sum(IEnumerable<ViewSpan> spans)
             {
                 var harmonics = spans.Select(a => a.Harmonics);

@@ -75,6 +75,7 @@ namespace SA01
 
                 if (fFTAnalyzerController != null) { fFTAnalyzerController.Dispose(); fFTAnalyzerController = null; }
                 fFTAnalyzerController = new FFTAnalyzer.FFTAnalyzerController(Settings.Analyzer, ap);
+                fFTAnalyzerController.ShowStats = text => stats.Text = text;
                 if (fFTAnalyzerController.StartRecorder() && fFTAnalyzerController.StartFFT())
                 {
                     fFTAnalyzerController.InitThreads();

@@ -98,6 +98,21 @@ namespace SA01.Tests
         }
 
         [Fact]
+        public void ReadingsListTheHarmonicsAndMarkersThatViewSpanMeasured()
+        {
+            var display = new Display();
+            display.Insert(Span(Spectrum(), markers: new Dictionary<string, double> { { "M1", 64 * BinWidth } }), 0);
+            var lines = display.Current.Readings().Split(new[] { "\r\n" }, StringSplitOptions.None);
+            Assert.Equal(10, lines.Length);
+            Assert.Equal($"H2\t{2 * Tone * BinWidth:0.0} Hz\t{-40.0:0.0} dB", lines[1]);
+            Assert.Equal($"M1\t{64 * BinWidth:0.0} Hz\t{-30.0:0.0} dB", lines[9]);
+
+            var floor = new Display();
+            floor.Insert(Span(Enumerable.Repeat(Noise, N / 2).ToArray()), 0);
+            Assert.Equal("", floor.Current.Readings());
+        }
+
+        [Fact]
         public void PrecisionInfoFindsAToneBetweenBins()
         {
             double bin = 20.3;

@@ -398,9 +398,16 @@ namespace SA01.FFTAnalyzer
             }
         }
 
+        /// <summary>
+        /// Receives the current span's readings each time the display is refreshed, on the UI
+        /// thread.
+        /// </summary>
+        public Action<string> ShowStats;
+
         public void Display()
         {
             ap.Invalidate(false);
+            ShowStats?.Invoke(saDisplay.Current.Readings());
         }
 
         public bool WaitThread(Thread thread, int timeout)
