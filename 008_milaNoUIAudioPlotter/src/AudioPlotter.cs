@@ -149,7 +149,9 @@ namespace milaNo.UI.AudioPlotter
                     foreach (var sample in span.Span)
                     {
                         int y = Row(yAxis, Level(sample, source), height);
-                        if (sample.XPos < 0 || sample.XPos >= width)
+                        // The 0 Hz sample is the Slider's starting column 0, which holds no bins
+                        // (0 Hz maps to column -1); like the web chart, it is left out.
+                        if (sample.Frequency <= 0 || sample.XPos < 0 || sample.XPos >= width)
                             continue;
                         // A vertical run joins this column to the previous one.
                         int from = prevY < 0 ? y : Math.Min(prevY, y);
@@ -446,7 +448,8 @@ namespace milaNo.UI.AudioPlotter
 
         /// <summary>
         /// The wheel zooms the frequency axis in or out around the pointer, within Settings'
-        /// range.
+        /// range. A step in that would leave fewer than two of the spectrum's bins in view is not
+        /// taken, so the span always has columns to analyse and draw.
         /// </summary>
         private void Plot_MouseWheel(object sender, MouseWheelEventArgs e)
         {
@@ -454,8 +457,13 @@ namespace milaNo.UI.AudioPlotter
             double factor = e.Delta > 0 ? 0.8 : 1.25;
             double low = centre - (centre - Math.Log10(viewFMin)) * factor;
             double high = centre + (Math.Log10(viewFMax) - centre) * factor;
-            viewFMin = Math.Max(Settings.FMin, Math.Pow(10, low));
-            viewFMax = Math.Min(Settings.FMax, Math.Pow(10, high));
+            double fMin = Math.Max(Settings.FMin, Math.Pow(10, low));
+            double fMax = Math.Min(Settings.FMax, Math.Pow(10, high));
+            var bins = Layers.Count > 0 ? Layers[0].Frequency : null;
+            if (e.Delta > 0 && bins != null && bins.Count(f => f >= fMin && f <= fMax) < 2)
+                return;
+            viewFMin = fMin;
+            viewFMax = fMax;
             LayOut();
             Refresh(false);
         }
