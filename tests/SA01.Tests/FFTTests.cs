@@ -49,6 +49,15 @@ namespace SA01.Tests
             Assert.Equal(1.0, ones.Noise, 12);
             var hann = new FFT.WindowCompensation(Shape(FFT.WindowType.Hann, 4096));
             Assert.Equal(1.5, hann.Noise, 2);
+
+            // A double-precision window of another type in between must not leave the float cache stale.
+            var fft = new FFT();
+            var flat = Enumerable.Repeat(1.0, 64).ToArray();
+            fft.WindowFloat(flat, FFT.WindowType.Hann);
+            fft.Window(flat, FFT.WindowType.Blackman);
+            var blackman = fft.WindowFloat(flat, FFT.WindowType.Blackman);
+            Assert.Equal(Shape(FFT.WindowType.Blackman, 64)[10], blackman[10], 6);
+            Assert.Equal(new FFT.WindowCompensation(blackman).Amplitude, fft.Compensation.Amplitude, 9);
         }
 
         [Fact]

@@ -159,6 +159,7 @@ namespace milaNo.FFT
             if ((window == null && windowType != WindowType.None)
                 || (window != null && (window.Length != resp.Length || currentWindow != windowType)))
             {
+                windowf = null;
                 var win = GetWindow(windowType);
                 if (win != null)
                 {
@@ -198,6 +199,7 @@ namespace milaNo.FFT
 
             if (recalc)
             {
+                windowf = null;
                 if (windowType != WindowType.None)
                 {
                     var win = GetWindow(windowType);
@@ -224,8 +226,8 @@ namespace milaNo.FFT
 
         /// <summary>
         /// Float variant with its own windowf cache. It shares currentWindow with the
-        /// double-precision methods, so mixing these calls on one instance can bypass a rebuild
-        /// check.
+        /// double-precision methods, whose rebuilds drop windowf, so the next call here rebuilds it
+        /// and Compensation.
         /// </summary>
         public float[] WindowFloat(double[] resp, WindowType windowType)
         {
@@ -289,6 +291,7 @@ namespace milaNo.FFT
 
             if (recalc)
             {
+                windowf = null;
                 if (windowType != WindowType.None)
                 {
                     var win = GetWindow(windowType);

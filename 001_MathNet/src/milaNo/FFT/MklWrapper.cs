@@ -301,6 +301,8 @@ namespace milaNo.FFT
                 // 0.00195.
                 double ErrS = Compensation.Amplitude * Compensation.Amplitude * 4.0 / ((double)FFTLength * (double)FFTLength);
                 double ErrTemp = Math.Sqrt(ErrS);
+                // Taken once per block, so every bin of the block that fills the depth still sums.
+                bool averagingFull = AVGCycles >= AVG_Depth;
 
                 for (int i = 0; i < FFTLength / 2; i++)
                 {
@@ -312,7 +314,7 @@ namespace milaNo.FFT
                         // sum/n. This keeps the sum near n times the mean, so older blocks fade
                         // out. For example, with depth 4 and a sum of 8, a new value of 6 makes
                         // the sum 8 + 6 - 2 = 12, so the mean becomes 3.
-                        if (AVGCycles >= AVG_Depth)
+                        if (averagingFull)
                         {
                             AverageData_RE[i] = AverageData_RE[i] + (valre - (AverageData_RE[i] / AVGCycles));
                             AverageData_IM[i] = AverageData_IM[i] + (valim - (AverageData_IM[i] / AVGCycles));
