@@ -268,8 +268,9 @@ namespace milaNo.SoundIO
                 // Running mean over about MaxAvg frames. Once full, each new frame first decays
                 // the sum by one frame's share.
                 double TARGETCOUNT = MaxAvg - 0.5;
-                // Shrinks the sum when filterDepth is lowered below the current count.
-                while (AVGCount + 1 > TARGETCOUNT)
+                // Shrinks the sum when filterDepth is lowered below the current count; an empty sum
+                // has nothing to shrink.
+                while (AVGCount > 0 && AVGCount + 1 > TARGETCOUNT)
                 {
                     var i = 0;
                     foreach (var y in slidingBuffer)
@@ -313,11 +314,11 @@ namespace milaNo.SoundIO
             {
                 outBuffer = slidingBuffer.Take(length).ToArray();
             }
-            // Average mode matches later frames against the averaged shape; LastMatch uses the
-            // newest raw frame.
+            // Average mode matches later frames against the frame returned (the averaged shape,
+            // or the raw frame with no filter); LastMatch uses the newest raw frame.
             if(triggerSource== TriggerSource.Average)
             {
-                TriggerSignal = AvgSignal.Skip(length / 2 - triggerStep / 2).Take(triggerStep).ToArray();
+                TriggerSignal = outBuffer.Skip(length / 2 - triggerStep / 2).Take(triggerStep).ToArray();
             }
             else
             {

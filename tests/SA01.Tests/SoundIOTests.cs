@@ -128,6 +128,13 @@ namespace SA01.Tests
             Assert.Equal(4096, first.Length);
             for (int i = 0; i < 4096; i++)
                 Assert.Equal(first.ArrayBuffer[i], second.ArrayBuffer[i], 9);
+
+            // The averaged shape as trigger, here with no filter: the raw frame.
+            recorder = Fed(n => Math.Sin(2 * Math.PI * n / 100), 30000);
+            first = recorder.SyncBuffer(4096, 1024, SoundRecorder.FilterType.None, 5, SoundRecorder.TriggerSource.Average, 8, CancellationToken.None);
+            second = recorder.SyncBuffer(4096, 1024, SoundRecorder.FilterType.None, 5, SoundRecorder.TriggerSource.Average, 8, CancellationToken.None);
+            for (int i = 0; i < 4096; i++)
+                Assert.Equal(first.ArrayBuffer[i], second.ArrayBuffer[i], 9);
         }
 
         /// <summary>
@@ -157,6 +164,11 @@ namespace SA01.Tests
             for (int i = 0; i < 9; i++)
                 last = recorder.SyncBuffer(4096, 1024, SoundRecorder.FilterType.FastMean, 20, SoundRecorder.TriggerSource.LastMatch, 8, CancellationToken.None);
             Assert.InRange(Residual(last.ArrayBuffer), 0, 0.5 * Residual(first.ArrayBuffer));
+
+            // Depth 1 averages nothing: each frame comes back as it is.
+            recorder = Fed(n => Math.Sin(2 * Math.PI * n / 100), 30000);
+            var single = recorder.SyncBuffer(4096, 1024, SoundRecorder.FilterType.FastMean, 1, SoundRecorder.TriggerSource.LastMatch, 8, CancellationToken.None);
+            Assert.Equal(1.0, single.ArrayBuffer.Max(), 3);
         }
 
         static SoundRecorder Receiving(int bits, WaveFormatEncoding encoding)
