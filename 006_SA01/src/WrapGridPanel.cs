@@ -178,6 +178,9 @@ namespace SA01
             {
                 List<FrameworkElement> elementList = m_elementList[i];
                 Grid gridList = m_wrapPanel.Children[i] as Grid;
+                // Elements no longer listed for this column, removed ones included, leave it.
+                foreach (var stale in gridList.Children.OfType<FrameworkElement>().Except(elementList).ToList())
+                    gridList.Children.Remove(stale);
                 // Rows are rebuilt from scratch on each pass.
                 gridList.RowDefinitions.Clear();
                 //run the elements

@@ -78,7 +78,7 @@ namespace SA01
                     return;
                 }
                 // Listens on port 80 at path /FFT, once for all instances. If binding or starting
-                // throws, the exception is discarded and no server runs.
+                // throws, no server runs: the failure is shown and the next WebServer tries again.
                 srvs = new WebSocketSharp.Server.WebSocketServer(80);
                 srvs.AddWebSocketService<WSIO>("/FFT", () =>
                 {
@@ -88,10 +88,16 @@ namespace SA01
                 });
                 srvs.Start();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                srvs = null;
+                ShowFailure(ex);
             }
         }
+        /// <summary>
+        /// Apart from the constructor, so WPF is loaded only when there is a failure to show.
+        /// </summary>
+        static void ShowFailure(Exception ex) => System.Windows.MessageBox.Show("Web chart: " + ex.Message);
         public class WSIO : WebSocketBehavior
         {
             public Func<string, bool> ReceiveData;

@@ -34,7 +34,10 @@ namespace SA01
                 {
                     // Repeat only sets the count of 1000. Each value is 100 + 100 × [0, 1)
                     // truncated, so 100 to 199.
-                    var data = Enumerable.Repeat(1, 1000).Select(a => (int)(100 + 100 * R.NextDouble())).ToArray();
+                    // R is shared by the threads of every click, so one at a time draws from it.
+                    int[] data;
+                    lock (R)
+                        data = Enumerable.Repeat(1, 1000).Select(a => (int)(100 + 100 * R.NextDouble())).ToArray();
                     ws.Send(
                         new { Category = "ChartData", Data = data }
                         );

@@ -234,7 +234,7 @@ namespace SA01.FFTAnalyzer
                     audioBuffer = Settings.Recorder.SlidingBuffer(Settings.FFTResolution.SafeIntValue, Overlap, tok);
                 }
                 FFTThread++;
-                if (FFTThread >= Settings.ThreadCount - 1)
+                if (FFTThread >= Settings.ThreadCount)
                 {
                     FFTThread = 0;
                 }
@@ -278,14 +278,18 @@ namespace SA01.FFTAnalyzer
 
                 var result = ft.ForwardR2C_AVG(tempBuffer, Settings.WindowType.SafeValue, Settings.AVG_SyncFFT.SafeIntValue, FFT.ResultType.Complex);
 
-                CanFFT_Out.Wait();
-
-                if (tok.IsCancellationRequested)
+                // One FFT thread at a time passes the gate and closes it behind itself.
+                lock (CanFFT_Out)
                 {
-                    break;
-                }
+                    CanFFT_Out.Wait();
 
-                CanFFT_Out.Reset();
+                    if (tok.IsCancellationRequested)
+                    {
+                        break;
+                    }
+
+                    CanFFT_Out.Reset();
+                }
                 ENBW = result.Compensation.Noise;
 
                 ap.Layers[0].HasChanges = true;
@@ -374,6 +378,11 @@ namespace SA01.FFTAnalyzer
                         ChartInfo = chartInfo,
                         Width = saDisplay.Current.Span.Select(a => a.XPos).ToArray()
                     });
+                }
+                else
+                {
+                    // No other category is handled; it is taken off the queue so the next is read.
+                    webServer.Receive<WebMessage>();
                 }
             }
 
