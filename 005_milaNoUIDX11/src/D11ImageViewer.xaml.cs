@@ -198,19 +198,21 @@ namespace milaNo.UI.DX11
                 initBuffer();
             }
             // WriteDiscard gives a fresh region on every map, so the whole texture must be
-            // rewritten each frame. Rows that are not written hold undefined contents.
+            // rewritten each frame. Rows that are not written hold undefined contents. The map
+            // replaces dataStream, so the stream held before is disposed first.
+            Utilities.Dispose(ref dataStream);
             DataBox dbx = context.MapSubresource( tex1, 0, SharpDX.Direct3D11.MapMode.WriteDiscard, SharpDX.Direct3D11.MapFlags.None, out dataStream);
             if (dbx.IsEmpty == false)
             {
                 // RowPitch is in bytes, and the driver may pad it past bmpW * 4. rowP converts it
-                // to pixels, so each row written is exactly one mapped row of the texture.
+                // to pixels, so each row written starts a mapped row of the texture.
                 int rowP = dbx.RowPitch/4;
-                // The last two rows of the bitmap are never copied.
-                for(int row=0;row<bmpH-2;row++)
+                for(int row=0;row<bmpH;row++)
                 {
-                    // Each source row starts at row * bmpW * 4 bytes in the bitmap, but rowP * 4
-                    // bytes are copied so the stream stays aligned to the padded texture rows.
-                    dataStream.Write(this.bitmap.pixelBuffer, row*this.bmpW*4 , rowP * 4);
+                    // Each source row starts at row * bmpW * 4 bytes in the bitmap; bmpW * 4 bytes
+                    // are copied to the start of the padded texture row.
+                    dataStream.Position = (long)row * rowP * 4;
+                    dataStream.Write(this.bitmap.pixelBuffer, row*this.bmpW*4 , this.bmpW * 4);
                 }
             }
             context.UnmapSubresource(tex1, 0);
@@ -222,6 +224,8 @@ namespace milaNo.UI.DX11
             if (tex1View != null) Utilities.Dispose(ref tex1View);
             if (tex1 != null) Utilities.Dispose(ref tex1);
             if (dataStream != null) Utilities.Dispose(ref dataStream);
+            // Replaced by initBuffer's new vertices.
+            if (vertices != null) Utilities.Dispose(ref vertices);
         }
 
         void initBuffer()
@@ -335,7 +339,7 @@ namespace milaNo.UI.DX11
                 }
                 else
                 {
-                    var rtt = _renderTargetView.ResourceAs<Texture2D>();
+                    using (var rtt = _renderTargetView.ResourceAs<Texture2D>())
                     // When the pointer is unchanged, the target is rebuilt only if its size no
                     // longer matches the control's size in device pixels.
                     if (rtt.Description.Width != (int)(this.ActualWidth * dpiScale) || rtt.Description.Height != (int)(this.ActualHeight * dpiScale))
@@ -394,6 +398,10 @@ namespace milaNo.UI.DX11
                 layout.Dispose();
                 renderView.Dispose();
                 backBuffer.Dispose();
+                _renderTargetView?.Dispose();
+                directx11Texture?.Dispose();
+                disposeBuffer();
+                surface?.Dispose();
                 // ClearState requires a context that is still alive. The whole cleanup sits in a
                 // try block, because the finalizer may run after partial initialisation, when
                 // fields can still be null.
