@@ -23,7 +23,7 @@ namespace SA01.Tests
         [Fact]
         public void StartupUriNamesAPageCompiledIntoSA01()
         {
-            string appXaml = Path.Combine(Path.GetDirectoryName(ThisFile()), "../../006_SA01/src/App.xaml");
+            string appXaml = Path.Combine(Path.GetDirectoryName(ThisFile()), "../../SA01/src/App.xaml");
             string page = XDocument.Load(appXaml).Root.Attribute("StartupUri").Value;
             using (var reader = new ResourceReader(typeof(WebServer).Assembly.GetManifestResourceStream("SA01.g.resources")))
             {
