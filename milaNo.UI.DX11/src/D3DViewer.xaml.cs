@@ -19,7 +19,7 @@ using Buffer = SharpDX.Direct3D11.Buffer;
 namespace milaNo.UI.DX11
 {
     /// <summary>
-    /// Interaction logic for D11ImageViewer.xaml
+    /// Interaction logic for D3DViewer.xaml
     /// </summary>
     public partial class D3DViewer : UserControl
     {
