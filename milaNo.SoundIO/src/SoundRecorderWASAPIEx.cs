@@ -14,7 +14,7 @@ namespace milaNo.SoundIO
     public class SoundRecorderWASAPIEx : SoundRecorder
     {
         MMDevice device;
-        WasapiCaptureEx capture;
+        WasapiCapture capture;
 
         public override void SetDevice()
         {
@@ -44,7 +44,7 @@ namespace milaNo.SoundIO
             MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
             device = enumerator.GetDevice(Device.Value.ID);
             // Polling rather than event sync, with a 10 ms buffer.
-            capture = new WasapiCaptureEx(device, useEventSync: false, audioBufferMillisecondsLength: 10);
+            capture = new WasapiCapture(device, useEventSync: false, audioBufferMillisecondsLength: 10);
             capture.ShareMode = AudioClientShareMode.Exclusive;
 
             // "-32" is the 32F entry of BitDepth, meaning IEEE float; every other depth is sent as

@@ -14,7 +14,7 @@ namespace milaNo.SoundIO
     public class SoundRecorderWASAPIShared : SoundRecorder
     {
         MMDevice device;
-        WasapiCaptureEx capture;
+        WasapiCapture capture;
 
         public override void SetDevice()
         {
@@ -46,7 +46,7 @@ namespace milaNo.SoundIO
 
             // Polling mode with a 10 ms buffer, the same as the exclusive recorder; only the share
             // mode differs.
-            capture = new WasapiCaptureEx(device, useEventSync: false, audioBufferMillisecondsLength: 10);
+            capture = new WasapiCapture(device, useEventSync: false, audioBufferMillisecondsLength: 10);
             capture.ShareMode = AudioClientShareMode.Shared;
 
             // "-32" selects IEEE float, matching BitDepth.B32F; other depths become integer

@@ -1,4 +1,3 @@
-using NAudio.CoreAudioApi;
 using NAudio.MediaFoundation;
 using NAudio.Wave;
 using System;
@@ -6,17 +5,6 @@ using System.Runtime.InteropServices;
 
 namespace milaNo.SoundIO
 {
-    /// <summary>
-    /// WASAPI capture of a chosen device, with a settable share mode and wave format.
-    /// </summary>
-    public class WasapiCaptureEx : WasapiCapture
-    {
-        public WasapiCaptureEx(MMDevice captureDevice, bool useEventSync, int audioBufferMillisecondsLength)
-            : base(captureDevice, useEventSync, audioBufferMillisecondsLength)
-        {
-        }
-    }
-
     /// <summary>
     /// An extensible wave format whose sub-format is PCM for every integer depth; NAudio's
     /// WaveFormatExtensible would mark 32 bits as IEEE float.
