@@ -15,7 +15,7 @@ namespace milaNo.SoundIO
         Random R = new Random(Guid.NewGuid().GetHashCode());
         double w;
         double phase;
-        double tempSeed = 0;
+        double runningPhase = 0;
         double v;
         double PhaseNoise;
         double Noise;
@@ -53,12 +53,12 @@ namespace milaNo.SoundIO
                 // drifts cumulatively rather than jittering around F; with PhaseNoise 0 the step
                 // stays fixed.
                 w *= (1 + ((R.NextDouble() - .5) * PhaseNoise));
-                tempSeed += w;
+                runningPhase += w;
                 // Wraps the running phase to keep it bounded; one subtraction is enough while w
                 // stays below 2 pi.
-                if (tempSeed > maxPhase) tempSeed -= maxPhase;
+                if (runningPhase > maxPhase) runningPhase -= maxPhase;
                 // Noise is uniform in plus or minus Noise.
-                v = 1 * Math.Sin(tempSeed + phase) + ((2 * R.NextDouble() - 1) *Noise);
+                v = 1 * Math.Sin(runningPhase + phase) + ((2 * R.NextDouble() - 1) *Noise);
                 yield return v;
             }
         }

@@ -15,7 +15,7 @@ namespace milaNo.SoundIO
         Random R = new Random(Guid.NewGuid().GetHashCode());
         double w;
         double phase;
-        double tempSeed = 0;
+        double runningPhase = 0;
         double v;
         double PhaseNoise;
         double Noise;
@@ -51,17 +51,17 @@ namespace milaNo.SoundIO
             {
                 // Same cumulative frequency drift as in Sine; PhaseNoise 0 keeps the step fixed.
                 w *= (1 + ((R.NextDouble() - .5) * PhaseNoise));
-                tempSeed += w;
-                if (tempSeed > maxPhase) tempSeed -= maxPhase;
+                runningPhase += w;
+                if (runningPhase > maxPhase) runningPhase -= maxPhase;
                 // Noise here is uniform in plus or minus Noise/2, half the span used by Sine.
-                v = 0.5 * Math.Sin(tempSeed + phase) + ((R.NextDouble() - 0.5) * Noise);
+                v = 0.5 * Math.Sin(runningPhase + phase) + ((R.NextDouble() - 0.5) * Noise);
                 // Harmonic n has phase offset (n-1)*10 degrees, so the 2nd starts at 10 and the
                 // 6th at 50.
-                v += 0.5 * Math.Sin((tempSeed + phase) * 2 + 10 * Math.PI / 180) * 0.0001;
-                v += 0.5 * Math.Sin((tempSeed + phase) * 3 + 20 * Math.PI / 180) * 0.0001;
-                v += 0.5 * Math.Sin((tempSeed + phase) * 4 + 30 * Math.PI / 180) * 0.0001;
-                v += 0.5 * Math.Sin((tempSeed + phase) * 5 + 40 * Math.PI / 180) * 0.0001;
-                v += 0.5 * Math.Sin((tempSeed + phase) * 6 + 50 * Math.PI / 180) * 0.0001;
+                v += 0.5 * Math.Sin((runningPhase + phase) * 2 + 10 * Math.PI / 180) * 0.0001;
+                v += 0.5 * Math.Sin((runningPhase + phase) * 3 + 20 * Math.PI / 180) * 0.0001;
+                v += 0.5 * Math.Sin((runningPhase + phase) * 4 + 30 * Math.PI / 180) * 0.0001;
+                v += 0.5 * Math.Sin((runningPhase + phase) * 5 + 40 * Math.PI / 180) * 0.0001;
+                v += 0.5 * Math.Sin((runningPhase + phase) * 6 + 50 * Math.PI / 180) * 0.0001;
                 yield return v;
             }
         }

@@ -284,20 +284,20 @@ namespace milaNo.SoundIO
                     }
                     AVGCount--;
                 }
-                var swi = 0;
+                var index = 0;
                 foreach (var y in slidingBuffer)
                 {
                     if (AVGCount > TARGETCOUNT)
                     {
-                        AvgSignal[swi] -= AvgSignal[swi] / AVGCount;
-                        AvgSignal[swi] += y;
+                        AvgSignal[index] -= AvgSignal[index] / AVGCount;
+                        AvgSignal[index] += y;
                     }
                     else
                     {
-                        AvgSignal[swi] += y;
+                        AvgSignal[index] += y;
                     }
-                    swi++;
-                    if (swi >= length)
+                    index++;
+                    if (index >= length)
                     {
                         break;
                     }
@@ -442,14 +442,14 @@ namespace milaNo.SoundIO
         /// Keeps only the first channel of each frame and scales it to about plus or minus 1.
         /// Example: 16-bit 32767 gives 1.0.
         /// </summary>
-        internal void Zz_DataAvailable(object sender, WaveInEventArgs e)
+        internal void Capture_DataAvailable(object sender, WaveInEventArgs e)
         {
-            int zizz = e.BytesRecorded / blockSize;
+            int frames = e.BytesRecorded / blockSize;
             if (bitDepth == 16)
             {
                 WaveBuffer waveInBuffer = new WaveBuffer(e.Buffer);
-                // zizz counts frames; frame i starts at sample i * channels.
-                for (int i = 0; i < zizz; i++)
+                // Frame i starts at sample i * channels.
+                for (int i = 0; i < frames; i++)
                 {
                     for (int ch = 0; ch < channels; ch++)
                     {
@@ -463,7 +463,7 @@ namespace milaNo.SoundIO
             {
                 WaveBuffer floatInBuffer = new WaveBuffer(e.Buffer);
                 float value = 0;
-                for (int i = 0; i < zizz; i++)
+                for (int i = 0; i < frames; i++)
                 {
                     for (int ch = 0; ch < channels; ch++)
                     {
@@ -478,7 +478,7 @@ namespace milaNo.SoundIO
                 // Bytes per sample: 3 for 24-bit, 4 for 32-bit integer data.
                 int intLen = blockSize / channels;
                 int intVal = 0;
-                for (int i = 0; i < zizz; i++)
+                for (int i = 0; i < frames; i++)
                 {
                     for (int ch = 0; ch < channels; ch++)
                     {

@@ -177,28 +177,28 @@ namespace milaNo.SoundIO
                 throw new KeyNotFoundException("Please select input device.");
             }
 
-            bool RESULT = false;
+            bool noSampleRate = false;
             if (SampleRate == null)
-                RESULT = true;
+                noSampleRate = true;
             else if (SampleRate.Value == null)
-                RESULT = true;
+                noSampleRate = true;
             else if (SampleRate.Value.Name == null)
-                RESULT = true;
+                noSampleRate = true;
 
             // A missing rate falls back to the first listed one before the check below throws.
-            if (RESULT && SampleRate != null && SampleRate.Items.Count > 0)
+            if (noSampleRate && SampleRate != null && SampleRate.Items.Count > 0)
                 SampleRate.Value = SampleRate.Items[0];
 
-            bool RESULT2 = false;
+            bool noBitDepth = false;
             if (BitDepth == null)
-                RESULT2 = true;
+                noBitDepth = true;
             else if (BitDepth.Value == null)
-                RESULT2 = true;
+                noBitDepth = true;
             else if (BitDepth.Value.Name == null)
-                RESULT2 = true;
+                noBitDepth = true;
 
             // A missing bit depth likewise falls back to the first listed one.
-            if (RESULT2 && BitDepth != null && BitDepth.Items.Count > 0)
+            if (noBitDepth && BitDepth != null && BitDepth.Items.Count > 0)
                 BitDepth.Value = BitDepth.Items[0];
 
             if (SampleRate == null)

@@ -44,7 +44,7 @@ namespace milaNo.SoundIO
             else
                 device.WaveFormat = new WaveFormatExtensibleEx(int.Parse(SampleRate.Value.ID), int.Parse(BitDepth.Value.ID), 2);
 
-            device.DataAvailable += new EventHandler<WaveInEventArgs>(Zz_DataAvailable);
+            device.DataAvailable += new EventHandler<WaveInEventArgs>(Capture_DataAvailable);
 
             // Cached from the format actually assigned, after the float or extensible choice.
             bitDepth = device.WaveFormat.BitsPerSample;

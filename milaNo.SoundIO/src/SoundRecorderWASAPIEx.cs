@@ -54,7 +54,7 @@ namespace milaNo.SoundIO
             else
                 capture.WaveFormat = new WaveFormatExtensibleEx(int.Parse(SampleRate.Value.ID), int.Parse(BitDepth.Value.ID), 2);
 
-            capture.DataAvailable += new EventHandler<WaveInEventArgs>(Zz_DataAvailable);
+            capture.DataAvailable += new EventHandler<WaveInEventArgs>(Capture_DataAvailable);
             
             // Format fields are copied from the capture's WaveFormat after it is set, so consumers
             // see what was actually requested.

@@ -47,7 +47,7 @@ namespace milaNo.SoundIO
             // No format is set: the capture uses the device's shared mix format, so the selected
             // sample rate is not applied here.
             capture = new WasapiLoopbackCapture(device);
-            capture.DataAvailable += new EventHandler<WaveInEventArgs>(Zz_DataAvailable);
+            capture.DataAvailable += new EventHandler<WaveInEventArgs>(Capture_DataAvailable);
 
             // These fields therefore reflect the mix format, which may differ from the chosen
             // rate.

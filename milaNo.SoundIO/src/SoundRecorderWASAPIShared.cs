@@ -56,7 +56,7 @@ namespace milaNo.SoundIO
             else
                 capture.WaveFormat = new WaveFormatExtensibleEx(int.Parse(SampleRate.Value.ID), int.Parse(BitDepth.Value.ID), 2);
 
-            capture.DataAvailable += new EventHandler<WaveInEventArgs>(Zz_DataAvailable);
+            capture.DataAvailable += new EventHandler<WaveInEventArgs>(Capture_DataAvailable);
 
             // Read back from the capture after the format is assigned so downstream sizing uses
             // the same block alignment.

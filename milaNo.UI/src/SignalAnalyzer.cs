@@ -10,7 +10,7 @@ namespace milaNo.UI
         {
             public ViewSpan Current;
             public Queue<ViewSpan> Data = new Queue<ViewSpan>();
-            public int FFTLenght;
+            public int FFTLength;
             public List<double> Markers = new List<double>();
             public int Depth = 10;
             public int SpanLength;
@@ -25,11 +25,11 @@ namespace milaNo.UI
 
                 Depth = depth;
                 if (span.Span == null) return;
-                if ((FFTLenght != span.FFTLenght) || (SpanLength != span.Span.Length))
+                if ((FFTLength != span.FFTLength) || (SpanLength != span.Span.Length))
                 {
                     Current = null;
                     Data.Clear();
-                    FFTLenght = span.FFTLenght;
+                    FFTLength = span.FFTLength;
                     SpanLength = span.Span.Length;
                 }
                 if (Current == null)
@@ -47,10 +47,10 @@ namespace milaNo.UI
                     while ((Data.Count - 1) > Depth)
                         Data.Dequeue();
                     Data.Enqueue(span);
-                    // Sum builds a new span without Fs or FFTLenght, so the length is copied back
+                    // Sum builds a new span without Fs or FFTLength, so the length is copied back
                     // to keep the ProcessingGainDB term in CalcNoiseFloor from seeing 0.
                     Current = ViewSpan.Sum(Data);
-                    Current.FFTLenght = FFTLenght;
+                    Current.FFTLength = FFTLength;
                 }
                 // FindSpurs also writes the noise floor and Noise/Spurs category into Current.Span
                 // as it runs.
@@ -200,7 +200,7 @@ namespace milaNo.UI
         }
         public class ViewSpan
         {
-            public int FFTLenght = 0;
+            public int FFTLength = 0;
             public double Fs;
             public ViewSample[] Span;
             public Dictionary<string, Marker> Harmonics;
@@ -229,7 +229,7 @@ namespace milaNo.UI
             /// </summary>
             public ViewSpan(double[] data, double[] data_im, double fs, double fftLength, int PixelGroup, int[] XCache, Dictionary<string, double> markers, int BW, double enbw)
             {
-                FFTLenght = (int)fftLength;
+                FFTLength = (int)fftLength;
                 Fs = fs;
                 var slider = new Slider(PixelGroup, BW, enbw);
                 List<ViewSample> temp = new List<ViewSample>();
@@ -430,7 +430,7 @@ namespace milaNo.UI
                     span.Span[i].NoiseFloorMaxDB = y_fil[i];
                     // The FFT processing gain is offset by 45.5 dB here but not for the markers
                     // below.
-                    span.Span[i].ProcessingGainDB = 10 * Math.Log10(span.FFTLenght / 2d) - 45.5;
+                    span.Span[i].ProcessingGainDB = 10 * Math.Log10(span.FFTLength / 2d) - 45.5;
                 }
                 foreach (var marker in span.Harmonics)
                 {
@@ -441,7 +441,7 @@ namespace milaNo.UI
                         if (span.Span[i].Frequency >= f)
                         {
                             marker.Value.Data.NoiseFloorMaxDB = y_fil[i] - marker.Value.Data.ENBWDB;
-                            marker.Value.Data.ProcessingGainDB = 10 * Math.Log10(span.FFTLenght / 2d);
+                            marker.Value.Data.ProcessingGainDB = 10 * Math.Log10(span.FFTLength / 2d);
                             break;
                         }
                 }
@@ -452,7 +452,7 @@ namespace milaNo.UI
                         if (span.Span[i].Frequency >= f)
                         {
                             marker.Value.Data.NoiseFloorMaxDB = y_fil[i] - marker.Value.Data.ENBWDB;
-                            marker.Value.Data.ProcessingGainDB = 10 * Math.Log10(span.FFTLenght / 2d);
+                            marker.Value.Data.ProcessingGainDB = 10 * Math.Log10(span.FFTLength / 2d);
                             break;
                         }
                 }
@@ -479,7 +479,7 @@ namespace milaNo.UI
 
         public class FFTSettings
         {
-            public int FFTLenght = 0;
+            public int FFTLength = 0;
             public double Fs;
         }
 

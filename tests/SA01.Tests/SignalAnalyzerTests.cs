@@ -94,7 +94,7 @@ namespace SA01.Tests
 
             display.Insert(Span(Spectrum(), 2 * N), 10);
             Assert.Single(display.Data);
-            Assert.Equal(2 * N, display.Current.FFTLenght);
+            Assert.Equal(2 * N, display.Current.FFTLength);
         }
 
         [Fact]

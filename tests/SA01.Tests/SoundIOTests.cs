@@ -183,7 +183,7 @@ namespace SA01.Tests
 
         static double[] Received(SoundRecorder recorder, byte[] data)
         {
-            recorder.Zz_DataAvailable(null, new WaveInEventArgs(data, data.Length));
+            recorder.Capture_DataAvailable(null, new WaveInEventArgs(data, data.Length));
             return recorder.buffer.ToArray();
         }
 

@@ -82,7 +82,7 @@ namespace SA01.FFTAnalyzer
             BindEvents();         
         }
 
-        private void BindEvents(bool isDeseralized = false)
+        private void BindEvents(bool isDeserialized = false)
         {
             // Reflection walks every public property, so any new ChangesNotifier-typed property is
             // wired up without further code here.

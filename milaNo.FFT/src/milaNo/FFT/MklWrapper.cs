@@ -299,8 +299,8 @@ namespace milaNo.FFT
                 // The power scale is A²·4/N² and the amplitude scale is its square root, 2A/N. For
                 // example, N=1024 and A=1 give a power scale of 3.81e-6 and an amplitude scale of
                 // 0.00195.
-                double ErrS = Compensation.Amplitude * Compensation.Amplitude * 4.0 / ((double)FFTLength * (double)FFTLength);
-                double ErrTemp = Math.Sqrt(ErrS);
+                double powerScale = Compensation.Amplitude * Compensation.Amplitude * 4.0 / ((double)FFTLength * (double)FFTLength);
+                double amplitudeScale = Math.Sqrt(powerScale);
                 // Taken once per block, so every bin of the block that fills the depth still sums.
                 bool averagingFull = AVGCycles >= AVG_Depth;
 
@@ -332,12 +332,12 @@ namespace milaNo.FFT
                         valim = AverageData_IM[i] / AVGCycles;
                         if (resultType == ResultType.Power)
                         {
-                            resultReal[i] = (valre * valre + valim * valim) * ErrS;
+                            resultReal[i] = (valre * valre + valim * valim) * powerScale;
                         }
                         else if (resultType == ResultType.Complex)
                         {
-                            resultCOMP_RE[i] = valre * ErrTemp;
-                            resultCOMP_IM[i] = valim * ErrTemp;
+                            resultCOMP_RE[i] = valre * amplitudeScale;
+                            resultCOMP_IM[i] = valim * amplitudeScale;
                         }
                     }
                 }
@@ -350,12 +350,12 @@ namespace milaNo.FFT
                         double valim = resultCOMP[i * 2 + 1];
                         if (resultType == ResultType.Power)
                         {
-                            resultReal[i] = (valre * valre + valim * valim) * ErrS;
+                            resultReal[i] = (valre * valre + valim * valim) * powerScale;
                         }
                         else if (resultType == ResultType.Complex)
                         {
-                            resultCOMP_RE[i] = valre * ErrTemp;
-                            resultCOMP_IM[i] = valim * ErrTemp;
+                            resultCOMP_RE[i] = valre * amplitudeScale;
+                            resultCOMP_IM[i] = valim * amplitudeScale;
                         }
                     }
                 }
@@ -418,7 +418,7 @@ namespace milaNo.FFT
 
                 // 16/N² is the square of 4/N. For example, N=1024 gives 1.53e-5. The DC bin gets
                 // no separate correction here.
-                double ErrS = 16.0 / ((double)FFTLength * (double)FFTLength);
+                double powerScale = 16.0 / ((double)FFTLength * (double)FFTLength);
 
                 // Only bins 0 to N/2-1 are read from the interleaved pairs.
                 for (int i = 0; i < FFTLength / 2; i++)
@@ -427,7 +427,7 @@ namespace milaNo.FFT
                     double valim = resultCOMP[i * 2 + 1];
 
 
-                    result[i] = (valre * valre + valim * valim) * ErrS;
+                    result[i] = (valre * valre + valim * valim) * powerScale;
                 }
 
                 return new FFTResult(result, Compensation);
