@@ -5,7 +5,7 @@ using System.Windows;
 namespace SA01
 {
     /// <summary>
-    /// App.xaml 的互動邏輯
+    /// Interaction logic for App.xaml
     /// </summary>
     public partial class App : Application
     {
@@ -47,10 +47,9 @@ namespace SA01
                 // ".resources" is stripped so satellite requests map to the main DLL name. For
                 // example, "Lib.resources, Version=..." gives "Lib.dll".
                 var dllName = new System.Reflection.AssemblyName(args.Name).Name.Replace(".resources", "") + ".dll";
-                var assemblyFolder = rootPath;
                 // Presence is tested in the x64 folder for both bitnesses. A failed x86 load lands
                 // in the catch and returns null.
-                if (!System.IO.File.Exists(assemblyFolder + "\\x64\\" + dllName))
+                if (!System.IO.File.Exists(rootPath + "\\x64\\" + dllName))
                 {
                     return null;
                 }
@@ -58,11 +57,11 @@ namespace SA01
                 
                 if (Environment.Is64BitProcess)
                 {
-                    result = System.Reflection.Assembly.LoadFrom(assemblyFolder + "\\x64\\" + dllName);
+                    result = System.Reflection.Assembly.LoadFrom(rootPath + "\\x64\\" + dllName);
                 }
                 else
                 {
-                    result = System.Reflection.Assembly.LoadFrom(assemblyFolder + "\\x86\\" + dllName);
+                    result = System.Reflection.Assembly.LoadFrom(rootPath + "\\x86\\" + dllName);
                 }
 
                 return result;

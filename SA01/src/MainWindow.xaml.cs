@@ -18,7 +18,7 @@ using MaterialDesignThemes.Wpf;
 namespace SA01
 {
     /// <summary>
-    /// Logique d'interaction pour MainWindow.xaml
+    /// Interaction logic for MainWindow.xaml
     /// </summary>
     public partial class MainWindow : Window
     {

@@ -9,7 +9,7 @@ using System.Windows.Media;
 namespace SA01
 {
     /// <summary>
-    /// NumPad.xaml 的互動邏輯
+    /// Interaction logic for NumPad.xaml
     /// </summary>
     public partial class NumPad : UserControl
     {

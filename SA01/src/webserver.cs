@@ -113,7 +113,7 @@ namespace SA01
             {
                 // A closed or closing socket returns false instead of sending.
                 if (State != WebSocketState.Open)
-                    return false; ;
+                    return false;
 
                 Send(Data);
                 return true;

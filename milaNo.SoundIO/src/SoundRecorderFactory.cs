@@ -35,7 +35,7 @@ namespace milaNo.SoundIO
                 // the current code.
                 Driver.SetRange(Enum.GetValues(typeof(SoundRecorderFactory.DriverType)).Cast<int>().Select(r => new ListItem()
                 {
-                    ID = ((int)r).ToString(),
+                    ID = r.ToString(),
                     Name = ((SoundRecorderFactory.DriverType)r).GetDescription()
                 }));
             }
@@ -94,7 +94,7 @@ namespace milaNo.SoundIO
         {
             Driver = new ListItemList(null, Enum.GetValues(typeof(SoundRecorderFactory.DriverType)).Cast<int>().Select(r => new ListItem()
             {
-                ID = ((int)r).ToString(),
+                ID = r.ToString(),
                 Name = ((SoundRecorderFactory.DriverType)r).GetDescription()
             }), true);
         }

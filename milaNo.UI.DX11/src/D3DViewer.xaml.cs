@@ -232,10 +232,11 @@ namespace milaNo.UI.DX11
         {
             this.bmpW = bitmap.PixelWidth;
             this.bmpH = bitmap.PixelHeight;
-            // Rounds the size down to a multiple of num_sliced, then adds 32. For example, a bmpW
-            // of 1000 gives 992 + 32 = 1024. These are locals, so the texW and texH fields stay 0.
-            int texW = bmpW / num_sliced * num_sliced + 32;
-            int texH = bmpH / num_sliced * num_sliced + 32;
+            // Rounds the size down to a multiple of num_sliced, then adds one more. For example, a
+            // bmpW of 1000 gives 992 + 32 = 1024. These are locals, so the texW and texH fields
+            // stay 0.
+            int texW = bmpW / num_sliced * num_sliced + num_sliced;
+            int texH = bmpH / num_sliced * num_sliced + num_sliced;
             // The staging stream is sized from the rounded dimensions, so it is at least as large
             // as the bitmap. The texture below still uses the exact bitmap size.
             dataStream = new DataStream(4 * texW * texH, true, true);

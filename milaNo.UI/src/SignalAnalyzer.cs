@@ -762,12 +762,12 @@ namespace milaNo.UI
                     }
                 return new ViewSample()
                 {
-                    BinWidth = (double)Fs / fftLength,
+                    BinWidth = Fs / fftLength,
                     Frequency = Fc,
-                    Bins = (double)bins,
-                    MaxPower = (double)max,
-                    MinPower = (double)min,
-                    SumPower = (double)sum_pow,
+                    Bins = bins,
+                    MaxPower = max,
+                    MinPower = min,
+                    SumPower = sum_pow,
                     XPos = x,
                     AngleMax = angleMax,
                     AngleAVG = (360 * Math.Atan2(angle_im, angle_re) / (2 * Math.PI)),

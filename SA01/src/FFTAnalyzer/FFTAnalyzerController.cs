@@ -22,9 +22,9 @@ namespace SA01.FFTAnalyzer
         public enum FFTThreadState
         {
             Ready = 0,
-            Starting = 0 + 2,
+            Starting = 2,
             Alive = 4,
-            Shutdown = 4 + 2
+            Shutdown = 6
         }
         public FFTAnalyzerModel Settings;
         public AudioPlotter ap;

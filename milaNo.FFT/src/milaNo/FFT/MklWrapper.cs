@@ -299,7 +299,7 @@ namespace milaNo.FFT
                 // The power scale is A²·4/N² and the amplitude scale is its square root, 2A/N. For
                 // example, N=1024 and A=1 give a power scale of 3.81e-6 and an amplitude scale of
                 // 0.00195.
-                double powerScale = Compensation.Amplitude * Compensation.Amplitude * 4.0 / ((double)FFTLength * (double)FFTLength);
+                double powerScale = Compensation.Amplitude * Compensation.Amplitude * 4.0 / ((double)FFTLength * FFTLength);
                 double amplitudeScale = Math.Sqrt(powerScale);
                 // Taken once per block, so every bin of the block that fills the depth still sums.
                 bool averagingFull = AVGCycles >= AVG_Depth;
@@ -418,7 +418,7 @@ namespace milaNo.FFT
 
                 // 16/N² is the square of 4/N. For example, N=1024 gives 1.53e-5. The DC bin gets
                 // no separate correction here.
-                double powerScale = 16.0 / ((double)FFTLength * (double)FFTLength);
+                double powerScale = 16.0 / ((double)FFTLength * FFTLength);
 
                 // Only bins 0 to N/2-1 are read from the interleaved pairs.
                 for (int i = 0; i < FFTLength / 2; i++)

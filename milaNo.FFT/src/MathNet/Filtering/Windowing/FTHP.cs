@@ -14,17 +14,15 @@ namespace MathNet.Filtering.Windowing
             double N = (width - 1);
             var scale = 2 * Math.PI / N;
             double[] data = new double[width];
-            double n = 0;
             for (int i = 0; i < data.Length; i++)
             {
-                n = i;
                 // At n=0 the sum is 1 - 1.912510941 + 1.079173272 - 0.1832630879 = -0.0166, so the
                 // end samples are slightly negative.
                 data[i] =
                     1.0
-                    - 1.912510941 * Math.Cos(scale * n)
-                    + 1.079173272 * Math.Cos(2 * scale * n)
-                    - 0.1832630879 * Math.Cos(3 * scale * n); 
+                    - 1.912510941 * Math.Cos(scale * i)
+                    + 1.079173272 * Math.Cos(2 * scale * i)
+                    - 0.1832630879 * Math.Cos(3 * scale * i); 
             }
             return data;
         }

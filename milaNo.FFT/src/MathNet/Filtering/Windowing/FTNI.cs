@@ -14,16 +14,14 @@ namespace MathNet.Filtering.Windowing
             double N = (width - 1);
             var scale = 2 * Math.PI / N;
             double[] data = new double[width];
-            double n = 0;
             for (int i = 0; i < data.Length; i++)
             {
-                n = i;
                 // At n=0 the value is 0.2810639 - 0.5208972 + 0.1980399 = -0.0418, so the ends are
                 // slightly negative.
                 data[i] =
                     0.2810639
-                    - 0.5208972 * Math.Cos(scale * n)
-                    + 0.1980399 * Math.Cos(2 * scale * n);
+                    - 0.5208972 * Math.Cos(scale * i)
+                    + 0.1980399 * Math.Cos(2 * scale * i);
             }
             return data;
         }

@@ -12,18 +12,16 @@ namespace MathNet.Filtering.Windowing
             double N = (width - 1);
             var scale = 2 * Math.PI / N;
             double[] data = new double[width];
-            double n = 0;
             for (int i = 0; i < data.Length; i++)
             {
-                n = i;
                 // At n=0 the sum is 1 - 1.93 + 1.29 - 0.388 + 0.028 = 0, so the window starts and
                 // ends at zero.
                 data[i] =
                     1.0
-                    - 1.93 * Math.Cos(scale * n)
-                    + 1.29 * Math.Cos(2 * scale * n)
-                    - 0.388 * Math.Cos(3 * scale * n)
-                    + 0.028 * Math.Cos(4 * scale * n);
+                    - 1.93 * Math.Cos(scale * i)
+                    + 1.29 * Math.Cos(2 * scale * i)
+                    - 0.388 * Math.Cos(3 * scale * i)
+                    + 0.028 * Math.Cos(4 * scale * i);
             }
             return data;
         }

@@ -63,14 +63,12 @@ namespace MathNet.Filtering.Windowing
             double N = (width - 1);
             var scale = 2 * Math.PI / N;
             double[] data = new double[width];
-            double n = 0;
             for (int i = 0; i < data.Length; i++)
             {
-                n = i;
                 double d = 1.0;
                 for (int j = 0; j < coeffs.Length; j++)
                 {
-                    d += coeffs[j] * Math.Cos((j + 1) * scale * n);
+                    d += coeffs[j] * Math.Cos((j + 1) * scale * i);
                 }
                 data[i] = d;
             }

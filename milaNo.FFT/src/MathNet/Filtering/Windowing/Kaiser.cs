@@ -37,9 +37,7 @@ namespace MathNet.Filtering.Windowing
         protected override double[] ComputeWindowCore(int width)
         {
 
-            double alpha = Alpha;
             double arg = 0.0;
-            var scale = 2 * Math.PI / (width - 1);
             double[] data = new double[width];
 
             for (int i = 0; i < data.Length; i++)
@@ -47,7 +45,7 @@ namespace MathNet.Filtering.Windowing
                 arg = (2.0 * i) / (width - 1.0) - 1;
                 // arg runs from -1 at i=0 to +1 at i=width-1, so both end samples equal
                 // I0(0)/I0(pi*Alpha) and the centre is exactly 1.
-                data[i] = I0(Math.PI * alpha * Math.Sqrt(1.0 - arg * arg)) / I0(Math.PI * alpha);
+                data[i] = I0(Math.PI * Alpha * Math.Sqrt(1.0 - arg * arg)) / I0(Math.PI * Alpha);
             }
             return data;
         }
