@@ -209,8 +209,7 @@ namespace milaNo.SoundIO
         public AudioBuffer SyncBuffer(int length, int slideLength, FilterType filterType, int filterDepth, TriggerSource triggerSource, int triggerResolution, CancellationToken ABORT)
         {
             MaxAvg = filterDepth;
-            int triggerLength = triggerResolution;
-            int triggerStep = length / triggerLength;
+            int triggerStep = length / triggerResolution;
             int todoLength = triggerStep / 2;
             // The first call fills a whole window; later calls add only half a trigger step.
             if (slidingBuffer.Count() == 0) todoLength = length;

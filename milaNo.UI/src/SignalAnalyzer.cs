@@ -381,14 +381,13 @@ namespace milaNo.UI
             {
                 var ret = new double[data.Length];
                 double szum_max = data[1];
-                int w_width = width;
                 // The first and last bins keep a filtered value of 0.
                 for (int i = 1; i < data.Length - 1; i++)
                 {
                     double sum = 0;
                     double sum_max = 0;
                     int n = 0;
-                    for (int j = Math.Max(i - w_width, 1); j <= Math.Min(data.Length - 1, i + w_width); j++)
+                    for (int j = Math.Max(i - width, 1); j <= Math.Min(data.Length - 1, i + width); j++)
                     {
                         if (!spursFilter.Contains(j))
                         {

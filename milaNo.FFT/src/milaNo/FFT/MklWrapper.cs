@@ -170,7 +170,7 @@ namespace milaNo.FFT
                 // The descriptor takes single precision and a real forward domain, so the output
                 // holds interleaved re/im pairs rather than separate arrays, and it is sized for
                 // one transform of the whole input length.
-                MKL_FFT_Error(DftiCreateDescriptor(ref des_handle, (int)DFTI_CONFIG_VALUE.DFTI_SINGLE, (int)DFTI_CONFIG_VALUE.DFTI_REAL, 1, (in_matrix).Length), "DftiCreateDescriptor() ");
+                MKL_FFT_Error(DftiCreateDescriptor(ref des_handle, (int)DFTI_CONFIG_VALUE.DFTI_SINGLE, (int)DFTI_CONFIG_VALUE.DFTI_REAL, 1, in_matrix.Length), "DftiCreateDescriptor() ");
                 MKL_FFT_Error(DftiSetValue(des_handle, (int)DFTI_CONFIG_PARAM.DFTI_PLACEMENT, (int)DFTI_CONFIG_VALUE.DFTI_NOT_INPLACE), "DftiSetValue() ");
                 // Complex-complex storage makes the forward result an interleaved float sequence,
                 // with bin k at [2k] (real) and [2k+1] (imaginary).
